@@ -49,8 +49,8 @@ internal static class DocumentFileService
                 stream.Flush(flushToDisk: true);
             }
 
-              File.Move(tempPath, fullPath, overwrite: true);
-			    }
+            File.Move(tempPath, fullPath, overwrite: true);
+        }
         finally
         {
             // Runs on every path: after a successful move the temporary file no longer exists,
