@@ -888,7 +888,7 @@ public partial class MainWindow : Window
 
         // Create the native Scintilla window now, cache the document layout and
         // show IME composition inline.
-        IntPtr _ = _novelEditor.Handle;
+        _ = _novelEditor.Handle;
         _novelEditor.DirectMessage(SciSetLayoutCache, new IntPtr(ScCacheDocument));
         _novelEditor.DirectMessage(SciSetImeInteraction, new IntPtr(ScImeInline));
     }
